@@ -151,9 +151,12 @@ namespace ZENVEVAN.QuickLaunch.StubInstaller
 
         public void Stop()
         {
-            // The timer is disabled before the shortcut is deleted so a tick does not create it
-            // again during shutdown.
-            _Timer.Enabled = false;
+            // The timer is disabled under the tick lock, which waits for a running tick, before the
+            // shortcut is deleted so a tick does not create it again during shutdown.
+            lock (_TickLock)
+            {
+                _Timer.Enabled = false;
+            }
             _Logger.Log(LogLevel.Info, string.Format("{0} Service Stopped.", Name));
 
             try
@@ -236,10 +239,17 @@ namespace ZENVEVAN.QuickLaunch.StubInstaller
 
         private void HandleTick(object sender, ElapsedEventArgs e)
         {
-            CheckCreateInstallLink();
+            lock (_TickLock)
+            {
+                if (_Timer.Enabled)
+                {
+                    CheckCreateInstallLink();
+                }
+            }
         }
 
         private Timer _Timer;
+        private readonly object _TickLock = new object();
         private static readonly Logger _Logger = LogManager.GetCurrentClassLogger();
     }
 }
