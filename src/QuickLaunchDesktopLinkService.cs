@@ -161,10 +161,10 @@ namespace ZENVEVAN.QuickLaunch.StubInstaller
 
             try
             {
-                string sIntallLink = GetDesktopLink();
+                string sInstallLink = GetDesktopLink();
                 if (DoesDesktopLinkExist())
                 {
-                    File.Delete(sIntallLink);
+                    File.Delete(sInstallLink);
                 }
             }
             catch { }
