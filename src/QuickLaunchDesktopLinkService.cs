@@ -29,7 +29,7 @@ namespace ZENVEVAN.QuickLaunch.StubInstaller
 
         
         [DllImport("userenv.dll", SetLastError = true, CharSet = CharSet.Auto)]
-        private static extern bool GetProfilesDirectory(System.Text.StringBuilder path, ref int size);
+        private static extern bool GetProfilesDirectory(StringBuilder path, ref int size);
 
         /// <summary>
         /// Returns an empty string when the shared desktop folder is missing or cannot be read, so
@@ -62,7 +62,7 @@ namespace ZENVEVAN.QuickLaunch.StubInstaller
         {
             try
             {
-                System.Uri uri = new System.Uri(Assembly.GetExecutingAssembly().CodeBase);
+                Uri uri = new Uri(Assembly.GetExecutingAssembly().CodeBase);
                 string sDirectory = Path.GetDirectoryName(uri.LocalPath);
 
                 if (!string.IsNullOrEmpty(sDirectory))
@@ -91,7 +91,7 @@ namespace ZENVEVAN.QuickLaunch.StubInstaller
             {
                 // The capacity is passed as the buffer size; on success the call fills the
                 // StringBuilder with the profiles directory.
-                System.Text.StringBuilder path = new System.Text.StringBuilder(4096);
+                StringBuilder path = new StringBuilder(4096);
                 int size = path.Capacity;
 
                 if (GetProfilesDirectory(path, ref size))
@@ -139,7 +139,7 @@ namespace ZENVEVAN.QuickLaunch.StubInstaller
 
         public void Start()
         {
-            _Timer = new System.Timers.Timer();
+            _Timer = new Timer();
             _Timer.Elapsed += new ElapsedEventHandler(HandleTick);
             _Timer.Interval = TIMEINTERVAL;
             _Timer.Enabled = true;
